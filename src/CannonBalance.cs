@@ -88,7 +88,7 @@ internal static class CannonBalance
     /// Assumes every cannon kind lies between Stone and BombAreaBlast in the CannonHit order; a
     /// kind outside that span is treated as an ordinary hit.
     /// </summary>
-    internal static bool IsCannon(HitData hit) => hit is not null && hit.m_hitType >= CannonHit.Stone && hit.m_hitType <= CannonHit.BombAreaBlast;
+    internal static bool IsCannon(HitData hit) => hit is not null && (CannonHit)hit.m_hitType >= CannonHit.Stone && (CannonHit)hit.m_hitType <= CannonHit.BombAreaBlast;
     internal static bool IsBombBlast(Aoe area) => Utils.GetPrefabName(area.gameObject) == "aoe_cannonball_bomb_DO";
     /// <summary>
     /// Players and tamed creatures are ruled out before the boss or wild test.

@@ -64,7 +64,7 @@ internal static class CannonDamage
                 return;
             }
 
-            CannonHit kind = hit.m_hitType;
+            CannonHit kind = (CannonHit)hit.m_hitType;
             // m_radius carries the geometry factor set by Mark: 1 for a direct hit, the splash
             // fraction otherwise. For 1000 health, iron at default and splash 0.42, that is 1000 ×
             // 0.35 × 0.42 = 147. The field is then set back to the real area radius.

@@ -86,7 +86,7 @@ internal static class CannonImpact
     private static void Mark(HitData hit, CannonHit kind, float geometry)
     {
         hit.m_damage = default;
-        hit.m_hitType = kind;
+        hit.m_hitType = (HitData.HitType)kind;
         hit.m_radius = geometry;
         hit.m_backstabBonus = 1f;
         hit.SetAttacker(null);
