@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
@@ -74,21 +76,20 @@ internal static class CannonDamage
             hit.m_radius = CannonBalance.AreaRadius(kind);
         }
 
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> code)
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
-            System.Reflection.MethodInfo stagger = AccessTools.DeclaredMethod(typeof(Character), nameof(Character.IsStaggering));
-            System.Reflection.FieldInfo worldLevel = AccessTools.DeclaredField(typeof(Game), nameof(Game.m_worldLevel));
-            System.Reflection.FieldInfo fire = AccessTools.DeclaredField(typeof(HitData.DamageTypes), nameof(HitData.DamageTypes.m_fire));
-            System.Reflection.MethodInfo onlyNormalStagger = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(StaggerBonus));
-            System.Reflection.MethodInfo onlyNormalLevel = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(WorldArmourLevel));
-            System.Reflection.MethodInfo readBurn = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(ReadBurn));
-            System.Reflection.MethodInfo clearBurn = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(StripBurn));
+            MethodInfo stagger = AccessTools.DeclaredMethod(typeof(Character), nameof(Character.IsStaggering));
+            FieldInfo worldLevel = AccessTools.DeclaredField(typeof(Game), nameof(Game.m_worldLevel));
+            FieldInfo fire = AccessTools.DeclaredField(typeof(HitData.DamageTypes), nameof(HitData.DamageTypes.m_fire));
+            MethodInfo onlyNormalStagger = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(StaggerBonus));
+            MethodInfo onlyNormalLevel = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(WorldArmourLevel));
+            MethodInfo readBurn = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(ReadBurn));
+            MethodInfo clearBurn = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(StripBurn));
             bool caughtStagger = false, caughtArmour = false, caughtRead = false, caughtWrite = false;
 
             foreach (CodeInstruction instruction in code)
             {
-                System.Reflection.MethodInfo? route = null;
+                MethodInfo? route = null;
                 if (instruction.Calls(stagger)) { route = onlyNormalStagger; caughtStagger = true; }
                 else if (instruction.LoadsField(worldLevel)) { route = onlyNormalLevel; caughtArmour = true; }
                 else if (instruction.LoadsField(fire)) { route = readBurn; caughtRead = true; }
@@ -109,15 +110,14 @@ internal static class CannonDamage
     [HarmonyPatch(typeof(Character), "ApplyDamage")]
     private static class HealthDamage
     {
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> code)
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
-            System.Reflection.MethodInfo coop = AccessTools.DeclaredMethod(typeof(Game), nameof(Game.GetDifficultyDamageScaleEnemy));
-            System.Reflection.FieldInfo combat = AccessTools.DeclaredField(typeof(Game), nameof(Game.m_playerDamageRate));
-            System.Reflection.MethodInfo setHealth = AccessTools.DeclaredMethod(typeof(Character), nameof(Character.SetHealth));
-            System.Reflection.MethodInfo onlyNormalCoop = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(CoopFactor));
-            System.Reflection.MethodInfo onlyNormalCombat = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(CombatFactor));
-            System.Reflection.MethodInfo settle = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(SettleHealth));
+            MethodInfo coop = AccessTools.DeclaredMethod(typeof(Game), nameof(Game.GetDifficultyDamageScaleEnemy));
+            FieldInfo combat = AccessTools.DeclaredField(typeof(Game), nameof(Game.m_playerDamageRate));
+            MethodInfo setHealth = AccessTools.DeclaredMethod(typeof(Character), nameof(Character.SetHealth));
+            MethodInfo onlyNormalCoop = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(CoopFactor));
+            MethodInfo onlyNormalCombat = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(CombatFactor));
+            MethodInfo settle = AccessTools.DeclaredMethod(typeof(CannonDamage), nameof(SettleHealth));
             bool caughtCoop = false, caughtCombat = false, caughtHealth = false;
 
             foreach (CodeInstruction instruction in code)
