@@ -146,8 +146,7 @@ internal static class CannonImpact
             if (spawningShip == ZDOID.None) return;
             switch (CannonBalance.ProjectileKind(__instance))
             {
-                case CannonHit.None: break;
-                case CannonHit.BombImpact: break;
+                case CannonHit.None or CannonHit.BombImpact: break;
                 default: __instance.GetComponent<ZNetView>().GetZDO().Set(FiringShip, spawningShip); break;
             }
         }
